@@ -1,0 +1,40 @@
+using System;
+using LordaFen.Integrator.Business;
+using LordaFen.Integrator.Business.Integrators;
+using Xunit;
+
+namespace LordaFen.Integrator.Tests
+{
+    public class BusinessTests
+    {
+        [Fact]
+        public void EncryptionManager_RoundTripsStringAndByteArrayForms()
+        {
+            var em = new EncryptionManager();
+            const string plainText = "{\"OrganizationID\":42,\"Message\":\"Fire alarm ü\"}";
+
+            var cipherText = em.Encrypt(plainText);
+            Assert.NotEqual(plainText, cipherText);
+            Assert.Equal(plainText, em.Decrypt(cipherText));
+
+            var cipherBytes = em.EncryptToByteArray(plainText);
+            Assert.Equal(Convert.FromBase64String(cipherText), cipherBytes);
+            Assert.Equal(plainText, em.DecryptFromByteArray(cipherBytes));
+        }
+
+        [Fact]
+        public void Visiplex_ParseLine_ReadsFixedColumns()
+        {
+            var message = new Visiplex().ParseLine("1234567 10:15:30 13-12-26 POCSAG12 ALPHA    512  Fire alarm building 4");
+
+            Assert.Equal("1234567", message.Address);
+            Assert.Equal("10:15:30", message.Time);
+            Assert.Equal("13-12-26", message.Date);
+            Assert.Equal("POCSAG12", message.Mode);
+            Assert.Equal("ALPHA", message.Type);
+            Assert.Equal("512", message.Bitrate);
+            Assert.Equal("Fire alarm building 4", message.Message);
+            Assert.Equal(new DateTime(2026, 12, 13, 10, 15, 30, DateTimeKind.Local).ToUniversalTime(), message.MessageDateTimeUTC);
+        }
+    }
+}
