@@ -18,10 +18,7 @@ namespace LordaFen.Integrator.Stubs
             // There is no Service Control Manager here: Mono's ServiceInstaller.Install throws
             // NotImplementedException, so the service's registration (and its AfterInstall start)
             // is left out and the service is started by mono-service instead.
-            foreach (var serviceInstaller in installer.Installers.OfType<ServiceInstaller>().ToArray())
-            {
-                installer.Installers.Remove(serviceInstaller);
-            }
+            installer.Installers.Remove(installer.Installers.OfType<ServiceInstaller>().Single());
 
             var savedState = new Hashtable();
             installer.Install(savedState);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceProcess;
 using LordaFen.Integrator.Business;
 using LordaFen.Integrator.Stubs;
 using LordaFen.Integrator.Types;
@@ -142,7 +143,7 @@ namespace LordaFen.Integrator.Tests
                 Context = new InstallContext(null, new[] { "TXTAPIURL=" + _fixture.ApiUrl, "TXTLOGFILE=" + _fixture.LogFolder.TrimEnd('/'), "TXTORGANIZATIONID=77" })
             };
             // Mono can't register a service with a Service Control Manager, as in stubs/InstallHost.
-            installer.Installers.Clear();
+            installer.Installers.Remove(installer.Installers.OfType<ServiceInstaller>().Single());
 
             installer.Install(new Hashtable());
 
