@@ -104,8 +104,11 @@ namespace LordaFen.Integrator.VisiplexService
                 // Set before stopping the timer so a tick already in flight sees it and skips its
                 // restart in the finally block.
                 serviceStopping = true;
-                _timer.Enabled = false;
-                _timer.Stop();
+                if (_timer != null)
+                {
+                    _timer.Enabled = false;
+                    _timer.Stop();
+                }
 
                 EventLog.WriteEntry("VBIntegratorService", "VBAuditorService stopped.", EventLogEntryType.Information);
             }

@@ -31,9 +31,9 @@ namespace LordaFen.Integrator.VisiplexService
             if (string.IsNullOrEmpty(sAPIURL))
             {
                 MessageBox.Show(@"Invalid API URL. Please obtain a valid URL and try again.", @"VBIntegrator", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // Rollback does not end Install, so later checks and SaveSettings still run with
-                // the invalid values.
+                // Rollback does not end Install; the exception does, and reports the failure.
                 Rollback(stateSaver);
+                throw new InstallException("Invalid API URL.");
             }
 
             var sLogFile = Context.Parameters["TXTLOGFILE"];
@@ -41,6 +41,7 @@ namespace LordaFen.Integrator.VisiplexService
             {
                 MessageBox.Show(@"Invalid Visiple Log File Location. Please ensure the folder exists.", @"VBIntegrator", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Rollback(stateSaver);
+                throw new InstallException("Invalid Visiplex log file location.");
             }
             else
             {
@@ -48,11 +49,11 @@ namespace LordaFen.Integrator.VisiplexService
                 sLogFile = Utilities.PathAddBackslash(sLogFile);
             }
 
-            // On a failed parse iOrganizationID is 0, and that value is what gets saved.
             if (!int.TryParse(Context.Parameters["TXTORGANIZATIONID"], out var iOrganizationID))
             {
                 MessageBox.Show(@"Invalid Organization ID. Please use a valid organization ID and try again.", @"VBIntegrator", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Rollback(stateSaver);
+                throw new InstallException("Invalid Organization ID.");
             }
 
 
@@ -103,6 +104,7 @@ namespace LordaFen.Integrator.VisiplexService
                 EventLog.WriteEntry(serviceInstaller1.ServiceName,
                     "Error saving settings file to " + Utilities.SettingsFile + "\n\nContents\n\n" + contents + "\n\n" +
                     Utilities.FormatException(ex), EventLogEntryType.Error);
+                throw;
             }
         }
 

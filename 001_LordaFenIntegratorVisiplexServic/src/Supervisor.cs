@@ -92,6 +92,7 @@ namespace LordaFen.Integrator.VisiplexService
                     try
                     {
                         skipped = false;
+                        parsedLog = new VisiplexMessage();
 
                         // Parse the log line into a message
                         parsedLog = visiplex.ParseLine(lines[i]);
@@ -131,8 +132,7 @@ namespace LordaFen.Integrator.VisiplexService
 
                         Debug.WriteLine("Saving a message offline");
 
-                        // parsedLog keeps the previous line's message if ParseLine throws, so that
-                        // message may be queued again.
+                        // A line that fails to parse leaves parsedLog empty, so nothing is queued.
                         if (!string.IsNullOrEmpty(parsedLog.Message))
                         {
                             SaveMessageToLocalDisk(parsedLog);
@@ -152,17 +152,17 @@ namespace LordaFen.Integrator.VisiplexService
         {
             try
             {
-                // Names have millisecond precision; a second save in the same millisecond finds
-                // the file existing and is dropped.
+                // The Guid keeps saves within the same millisecond apart.
                 var fullPath = string.Format(Utilities.SaveFolderOffline + "Message_" +
-                                             $"{DateTime.Now:yyyyMMdd_HHmmssfff}" +
+                                             $"{DateTime.Now:yyyyMMdd_HHmmssfff}_{Guid.NewGuid():N}" +
                                              ".ped");
 
                 SaveMessageLocally(message, fullPath);
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                EventLog.WriteEntry("VBIntegratorService", "Error saving a message offline" + "\n\n" +
+                    JsonConvert.SerializeObject(message) + "\n\n" + Utilities.FormatException(ex), EventLogEntryType.Error);
             }
         }
 

@@ -200,14 +200,13 @@ namespace LordaFen.Integrator.Business
                 string url = integratorSettings.LordaFenIntegratorAPIURL + "/Integrator/ServiceError?";
                 url += "computerName=" +URLEncode( Environment.MachineName);
                 url += "&organizationId=" + integratorSettings.OrganizationID;
-                url += "&error=" +URLEncode (message);
                 System.Diagnostics.Debug.WriteLine("Posting error to: " + url+ Environment.NewLine);
 
                 string json = JsonConvert.SerializeObject(message);
                 System.Diagnostics.Debug.WriteLine("Error to post: " + json);
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
 
-                wc.DownloadString(url);
+                wc.UploadString(url, "POST", json);
 
             }
         }

@@ -13,7 +13,7 @@ namespace LordaFen.Integrator.Stubs
     {
         private static readonly string[] Routes =
         {
-            "GET /Integrator/ServiceHeartbeat", "POST /Integrator/VisiplexMessage", "GET /Integrator/ServiceError"
+            "GET /Integrator/ServiceHeartbeat", "POST /Integrator/VisiplexMessage", "POST /Integrator/ServiceError"
         };
 
         private readonly HttpListener _listener = new HttpListener();

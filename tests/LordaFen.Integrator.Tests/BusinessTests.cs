@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using LordaFen.Integrator.Business;
 using LordaFen.Integrator.Business.Integrators;
+using LordaFen.Integrator.Types.Visiplex;
 using Xunit;
 
 namespace LordaFen.Integrator.Tests
@@ -23,18 +26,28 @@ namespace LordaFen.Integrator.Tests
         }
 
         [Fact]
-        public void Visiplex_ParseLine_ReadsFixedColumns()
+        public void Visiplex_ParseLine_ReadsFixedColumns_InADayFirstCulture()
         {
-            var message = new Visiplex().ParseLine("1234567 10:15:30 13-12-26 POCSAG12 ALPHA    512  Fire alarm building 4");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            VisiplexMessage message;
+            try
+            {
+                message = new Visiplex().ParseLine("1234567 10:15:30 05-12-26 POCSAG12 ALPHA    512  Fire alarm building 4");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Equal("1234567", message.Address);
             Assert.Equal("10:15:30", message.Time);
-            Assert.Equal("13-12-26", message.Date);
+            Assert.Equal("05-12-26", message.Date);
             Assert.Equal("POCSAG12", message.Mode);
             Assert.Equal("ALPHA", message.Type);
             Assert.Equal("512", message.Bitrate);
             Assert.Equal("Fire alarm building 4", message.Message);
-            Assert.Equal(new DateTime(2026, 12, 13, 10, 15, 30, DateTimeKind.Local).ToUniversalTime(), message.MessageDateTimeUTC);
+            Assert.Equal(new DateTime(2026, 12, 5, 10, 15, 30, DateTimeKind.Local).ToUniversalTime(), message.MessageDateTimeUTC);
         }
     }
 }

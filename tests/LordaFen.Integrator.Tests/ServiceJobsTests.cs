@@ -71,9 +71,11 @@ namespace LordaFen.Integrator.Tests
         [Fact]
         public void ProcessLogFile_SendsNewLinesOnce_SkipsExcluded_SavesPosition()
         {
+            var offline = Directory.GetFiles(Utilities.SaveFolderOffline, "*.ped");
             _fixture.AppendLogLine("Fire alarm building 4");
             _fixture.AppendLogLine("Drill in building 5");
             _fixture.AppendLogLine("Code blue ward 3");
+            File.AppendAllText(_fixture.LogFolder + $"{DateTime.Now:yyMMdd}.log", "a line cut short\n");
 
             Supervisor.ProcessLogFile(_fixture.Settings);
             Supervisor.ProcessLogFile(_fixture.Settings);
@@ -84,6 +86,7 @@ namespace LordaFen.Integrator.Tests
                 line.Contains("\"MachineName\":\"" + Environment.MachineName + "\"") && line.Contains("\"MachineIPAddress\":\"" + Utilities.GetIPAddress() + "\""));
             Assert.Contains("\"Message\":\"Code blue ward 3\"", sent);
             Assert.DoesNotContain("Drill in building 5", sent);
+            Assert.Equal(offline, Directory.GetFiles(Utilities.SaveFolderOffline, "*.ped"));
 
             var saved = Utilities.GetSettings();
             Assert.Equal($"{DateTime.Now:yyMMdd}", saved.LastFileDate);
@@ -91,10 +94,11 @@ namespace LordaFen.Integrator.Tests
         }
 
         [Fact]
-        public void LineThatFailsToSend_IsSavedOffline_AndResentByProcessMessageFile()
+        public void LinesThatFailToSend_AreSavedOffline_AndResentByProcessMessageFile()
         {
             var before = Directory.GetFiles(Utilities.SaveFolderOffline, "*.ped");
-            _fixture.AppendLogLine("Sent while the API is down");
+            // Enough lines that some fail to send within the same millisecond.
+            for (var k = 0; k < 100; k++) _fixture.AppendLogLine("Sent while the API is down " + k);
             _fixture.Settings.LordaFenIntegratorAPIURL = "http://127.0.0.1:" + ServiceFixture.FreePort();
             try
             {
@@ -105,14 +109,15 @@ namespace LordaFen.Integrator.Tests
                 _fixture.Settings.LordaFenIntegratorAPIURL = _fixture.ApiUrl;
             }
 
-            var saved = Directory.GetFiles(Utilities.SaveFolderOffline, "*.ped").Except(before).Single();
-            Assert.DoesNotContain("Sent while the API is down", File.ReadAllText(saved));
+            var saved = Directory.GetFiles(Utilities.SaveFolderOffline, "*.ped").Except(before).ToArray();
+            Assert.Equal(100, saved.Length);
+            Assert.DoesNotContain("Sent while the API is down", File.ReadAllText(saved[0]));
             Assert.DoesNotContain("Sent while the API is down", _fixture.ApiLog.ToString());
 
-            Supervisor.ProcessMessageFile(saved, _fixture.Settings);
+            foreach (var file in saved) Supervisor.ProcessMessageFile(file, _fixture.Settings);
 
-            Assert.Contains("\"Message\":\"Sent while the API is down\"", _fixture.ApiLog.ToString());
-            Assert.False(File.Exists(saved));
+            Assert.Contains("\"Message\":\"Sent while the API is down 99\"", _fixture.ApiLog.ToString());
+            Assert.DoesNotContain(saved, File.Exists);
         }
 
         [Fact]
@@ -126,11 +131,22 @@ namespace LordaFen.Integrator.Tests
         [Fact]
         public void ReportError_SendsWithSettings_AndNothingWithout()
         {
+            Exception thrown;
+            try
+            {
+                throw new InvalidOperationException("log unreadable");
+            }
+            catch (Exception ex)
+            {
+                thrown = ex;
+            }
+
             Utilities.ReportError(new InvalidOperationException("no settings"), null);
-            Utilities.ReportError(new InvalidOperationException("log unreadable"), _fixture.Settings);
+            Utilities.ReportError(thrown, _fixture.Settings);
 
             var sent = _fixture.ApiLog.ToString();
-            Assert.Contains("GET /Integrator/ServiceError computerName=" + Environment.MachineName + " organizationId=42 error=<b>Exception</b>: log unreadable", sent);
+            Assert.Contains("POST /Integrator/ServiceError computerName=" + Environment.MachineName + " organizationId=42 \"<b>Exception</b>: log unreadable", sent);
+            Assert.Contains(nameof(ReportError_SendsWithSettings_AndNothingWithout), sent);
             Assert.DoesNotContain("no settings", sent);
         }
 

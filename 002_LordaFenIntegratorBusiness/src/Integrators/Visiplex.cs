@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using LordaFen.Integrator.Types.Visiplex;
 
 using LordaFen.Integrator.Types;
@@ -24,7 +25,7 @@ namespace LordaFen.Integrator.Business.Integrators
             string dd = message.Date.Substring(0, 2);
             string mm = message.Date.Substring(3, 2);
             string yy = message.Date.Substring(6, 2);
-            message.MessageDateTimeUTC = DateTime.Parse(mm + "/" + dd + "/" + yy + " " + message.Time).ToUniversalTime();
+            message.MessageDateTimeUTC = DateTime.Parse(mm + "/" + dd + "/" + yy + " " + message.Time, CultureInfo.InvariantCulture).ToUniversalTime();
             return message;
 
 
