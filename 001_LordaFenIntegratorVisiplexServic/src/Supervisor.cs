@@ -187,10 +187,10 @@ namespace LordaFen.Integrator.VisiplexService
 
                 if (encrypt)
                 {
-                    var encryptedAuditString = em.Encrypt(contents);
+                    var encryptedMessageString = em.Encrypt(contents);
                     using (var sw = new StreamWriter(fullPath, false))
                     {
-                        sw.Write(encryptedAuditString);
+                        sw.Write(encryptedMessageString);
                         sw.Close();
                     }
                 }
@@ -222,9 +222,9 @@ namespace LordaFen.Integrator.VisiplexService
 
                         // A file that fails to decrypt or deserialize throws, is logged, and is
                         // kept for the next retry until it is 7 days old.
-                        var decryptedAuditString = em.Decrypt(contents);
+                        var decryptedMessageString = em.Decrypt(contents);
 
-                        var visiplexMsg = JsonConvert.DeserializeObject<VisiplexMessage>(decryptedAuditString);
+                        var visiplexMsg = JsonConvert.DeserializeObject<VisiplexMessage>(decryptedMessageString);
                         sr.Close();
 
                         if (visiplexMsg == null)

@@ -166,8 +166,8 @@ namespace LordaFen.Integrator.Business
                 {
                     string encryptedSettings = sr.ReadToEnd();
 
-                    string decryptedSetings = em.Decrypt(encryptedSettings);
-                    LordaFenIntegratorSettings settings = JsonConvert.DeserializeObject<LordaFenIntegratorSettings>(decryptedSetings);
+                    string decryptedSettings = em.Decrypt(encryptedSettings);
+                    LordaFenIntegratorSettings settings = JsonConvert.DeserializeObject<LordaFenIntegratorSettings>(decryptedSettings);
 
                     sr.Close();
                     sr.Dispose();
