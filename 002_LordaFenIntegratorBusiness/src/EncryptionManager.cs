@@ -21,24 +21,21 @@ namespace LordaFen.Integrator.Business
         public byte[] EncryptToByteArray(string plainText)
         {
 
-            Byte[] cipherBytes = LordaFen.Integrator.Cryptography.AESRijndael.EncryptStringToBytes(plainText, _key, _IV);
-            return cipherBytes;
+            return LordaFen.Integrator.Cryptography.AESRijndael.EncryptStringToBytes(plainText, _key, _IV);
         }
 
         public string Decrypt(string cipherText)
         {
 
             Byte[] cipherArray = Convert.FromBase64String(cipherText);
-            string decryptedString = LordaFen.Integrator.Cryptography.AESRijndael.DecryptStringFromBytes(cipherArray, _key, _IV);
-            return decryptedString;
+            return LordaFen.Integrator.Cryptography.AESRijndael.DecryptStringFromBytes(cipherArray, _key, _IV);
         }
 
         public string DecryptFromByteArray(byte[] cipherArray)
         {
 
             
-            string decryptedString = LordaFen.Integrator.Cryptography.AESRijndael.DecryptStringFromBytes(cipherArray, _key, _IV);
-            return decryptedString;
+            return LordaFen.Integrator.Cryptography.AESRijndael.DecryptStringFromBytes(cipherArray, _key, _IV);
         }
 
 

@@ -8,7 +8,7 @@ namespace LordaFen.Integrator.Business
         {
             using (WebClient wc = new WebClient())
             {
-                var json = wc.DownloadString(lordaFenIntegratorAPIURL + "/Integrator/ServiceHeartbeat" +
+                wc.DownloadString(lordaFenIntegratorAPIURL + "/Integrator/ServiceHeartbeat" +
                     "?computerName=" + HttpUtility.UrlEncode(computerName) + "&organizationId=" + organizationID);
             }
         }

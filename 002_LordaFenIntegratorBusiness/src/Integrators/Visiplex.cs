@@ -39,7 +39,7 @@ namespace LordaFen.Integrator.Business.Integrators
                 string json = JsonConvert.SerializeObject(message);
                 System.Diagnostics.Debug.WriteLine("Message to post: " + json);
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                var response = wc.UploadString(integratorAPIURL + "/Integrator/VisiplexMessage", "POST", json);
+                wc.UploadString(integratorAPIURL + "/Integrator/VisiplexMessage", "POST", json);
                
             }
           
