@@ -59,11 +59,11 @@ namespace LordaFen.Integrator.Tests
         }
     }
 
-    public class ServiceJobsTests : IClassFixture<ServiceFixture>
+    public class ServiceTests : IClassFixture<ServiceFixture>
     {
         private readonly ServiceFixture _fixture;
 
-        public ServiceJobsTests(ServiceFixture fixture)
+        public ServiceTests(ServiceFixture fixture)
         {
             _fixture = fixture;
         }
